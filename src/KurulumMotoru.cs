@@ -5,6 +5,90 @@ using Microsoft.Win32;
 
 namespace BravoTec
 {
+    public enum KurulumTuru { Tam, Istemci, Guncelleme }
+
+    /// <summary>
+    /// Exe: program dosyası; Bilesen: COM bileşeni (sürümü her zaman denetlenir);
+    /// Ayar: ayar dosyası (kaldırmada silinmez).
+    /// </summary>
+    public enum DosyaTuru { Exe, Bilesen, Ayar }
+
+    /// <summary>
+    /// Uzerine: her zaman yazılır; Yeniyse: yalnız daha eski bir sürümün üzerine;
+    /// YoksaEkle: yalnız dosya yoksa.
+    /// </summary>
+    public enum KopyaKurali { Uzerine, Yeniyse, YoksaEkle }
+
+    public enum KisayolYeri { BaslatMenusu, Masaustu, Baslangic }
+
+    /// <summary>
+    /// One file of the package. Ad is its path under the package's "dosyalar/" folder; Hedef is
+    /// the target folder template ({Kurulum}, {Sistem32}, {OrtakDosyalar}, {Windows}).
+    /// </summary>
+    public class KurulumDosyasi
+    {
+        public string Ad = "";
+        public string Hedef = "";
+        public long Boyut;
+        public string Surum = "";
+        public DosyaTuru Tur;
+        public KopyaKurali Kural;
+        public bool Kaydet;
+        public bool Istemcide;
+
+        /// <summary>Ad'ın dosya adı kısmı.</summary>
+        public string HedefDosyaAdi => Ad.Substring(Ad.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+    }
+
+    public class Kisayol
+    {
+        public string Ad = "";
+        public string Hedef = "";
+        public string Simge = "";
+        public string Aciklama = "";
+        public KisayolYeri Yer;
+        public bool Istemcide;
+    }
+
+    /// <summary>
+    /// Setup description (kurulum.xml), read from the package or from beside the uninstall copy.
+    /// Unlike KuruluKayit.Oku, a file that cannot be read throws.
+    /// </summary>
+    public class Manifest
+    {
+        public string Urun = "";
+        public string Surum = "";
+        public string Modul = "";
+        public string Firma = "";
+        public string Web = "";
+        public string Destek = "";
+        public string Lisans = "";
+        public string Kimlik = "";
+        public string VarsayilanKlasor = "";
+        public string BaslatilacakProgram = "";
+        /// <summary>Names separated by ';'.</summary>
+        public string KapatilacakProgramlar = "";
+        public System.Collections.Generic.List<KurulumDosyasi> Dosyalar = new System.Collections.Generic.List<KurulumDosyasi>();
+        public System.Collections.Generic.List<Kisayol> Kisayollar = new System.Collections.Generic.List<Kisayol>();
+
+        public static Manifest Oku(Stream s)
+        {
+            var x = new XmlSerializer(typeof(Manifest));
+            return (Manifest)x.Deserialize(s);
+        }
+
+        public static Manifest Oku(string yol)
+        {
+            using (var f = File.OpenRead(yol)) return Oku(f);
+        }
+
+        public void Yaz(Stream s)
+        {
+            var x = new XmlSerializer(typeof(Manifest));
+            x.Serialize(s, this);
+        }
+    }
+
     public class KurulumSecenekleri
     {
         public KurulumTuru Tur;
