@@ -124,7 +124,7 @@ public partial class App : Application
         {
             Klasor = Arg.TryGetValue("klasor", out var k) && k != "" ? k : (onceki?.Klasor ?? m.VarsayilanKlasor),
             Tur = Arg.TryGetValue("tur", out var t) && Enum.TryParse<KurulumTuru>(t, ignoreCase: true, out var kt)
-                  ? kt : (onceki != null ? KurulumTuru.Belirli : KurulumTuru.Tam),
+                  ? kt : (onceki != null ? KurulumTuru.Guncelleme : KurulumTuru.Tam),
         };
         // The log is placed under the target folder, so it is attached only after the folder is
         // decided.
