@@ -346,9 +346,7 @@ namespace BravoTec
                 if (yol.Length < 4 || !Path.IsPathRooted(yol)) { neden = "Tam bir klasör yolu yazınız (örneğin C:\\PSPforSQL)."; return false; }
                 string tam = Path.GetFullPath(yol);
                 string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-                // This is a prefix test, so a sibling whose name starts with the Windows folder's
-                // path, such as C:\WindowsApps, is rejected too.
-                if (tam.StartsWith(win, StringComparison.OrdinalIgnoreCase)) { neden = "Program Windows klasörüne kurulamaz."; return false; }
+                if (string.Equals(tam.TrimEnd('\\'), win, StringComparison.OrdinalIgnoreCase) || tam.StartsWith(win + "\\", StringComparison.OrdinalIgnoreCase)) { neden = "Program Windows klasörüne kurulamaz."; return false; }
                 var d = new DriveInfo(Path.GetPathRoot(tam));
                 if (!d.IsReady) { neden = d.Name + " sürücüsüne ulaşılamıyor."; return false; }
                 if (d.DriveType != DriveType.Fixed) { neden = "Program yerel bir diske kurulmalıdır (ağ sürücüsü ya da çıkarılabilir disk olamaz)."; return false; }
