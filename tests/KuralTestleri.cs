@@ -14,7 +14,7 @@ namespace BravoTec.Testler
                 var exe = o.PaketYap(o.ManifestYap("1.0"), new Dictionary<string, byte[]>());
                 var motor = exe + ".motor";
                 Paket.YalnizMotoruYaz(exe, motor);
-                Assert.Equal(File.ReadAllBytes(typeof(Motor).Assembly.Location), File.ReadAllBytes(motor));
+                Assert.Equal(Ortam.MotorBaytlari, File.ReadAllBytes(motor));
                 Assert.Null(Paket.Ac(motor));
                 File.Delete(motor);
 

@@ -11,7 +11,7 @@ namespace BravoTec.Testler
     public class KurulumTestleri
     {
         const string KayitAnahtari = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
-        static readonly byte[] MotorBaytlari = File.ReadAllBytes(typeof(Motor).Assembly.Location);
+        static readonly byte[] MotorBaytlari = Ortam.MotorBaytlari;
 
         static byte[] Metin(string s) => Encoding.UTF8.GetBytes(s);
 

@@ -15,6 +15,8 @@ namespace BravoTec.Testler
     {
         public readonly string Klasor = Path.Combine(Path.GetTempPath(), "KurulumTest_" + Guid.NewGuid().ToString("N"));
         public readonly string Kimlik = "KurulumTest_" + Guid.NewGuid().ToString("N");
+        /// <summary>Motorun (Kurulum.exe) baytları; sürüm kaynağı 1.0.0.0.</summary>
+        public static readonly byte[] MotorBaytlari = File.ReadAllBytes(typeof(Motor).Assembly.Location);
         readonly List<string> exeler = new List<string>();
         readonly List<ZipArchive> paketler = new List<ZipArchive>();
 
@@ -31,13 +33,13 @@ namespace BravoTec.Testler
         /// Kurulum dosyası yapar (motorun baytları, sonuna ZIP), App gibi Paket.Ac ile açar,
         /// kurulum.xml'i Manifest.Oku ile okur ve üzerlerine bir Motor kurar.
         /// </summary>
-        public Motor MotorYap(Manifest m, Dictionary<string, byte[]> icerik, Gunluk log = null)
+        public Motor MotorYap(Manifest m, Dictionary<string, byte[]> icerik)
         {
             var exe = PaketYap(m, icerik);
             var paket = Paket.Ac(exe);
             paketler.Add(paket);
             using (var s = paket.GetEntry("kurulum.xml").Open())
-                return new Motor(Manifest.Oku(s), paket, log ?? new Gunluk());
+                return new Motor(Manifest.Oku(s), paket, new Gunluk());
         }
 
         public string PaketYap(Manifest m, Dictionary<string, byte[]> icerik)
@@ -46,8 +48,7 @@ namespace BravoTec.Testler
             exeler.Add(exe);
             using (var f = File.Create(exe))
             {
-                var motor = File.ReadAllBytes(typeof(Motor).Assembly.Location);
-                f.Write(motor, 0, motor.Length);
+                f.Write(MotorBaytlari, 0, MotorBaytlari.Length);
                 using (var zip = new ZipArchive(f, ZipArchiveMode.Create))
                 {
                     using (var s = zip.CreateEntry("kurulum.xml").Open()) m.Yaz(s);
