@@ -126,13 +126,13 @@ public partial class App : Application
             Tur = Arg.TryGetValue("tur", out var t) && Enum.TryParse<KurulumTuru>(t, ignoreCase: true, out var kt)
                   ? kt : (onceki != null ? KurulumTuru.Guncelleme : KurulumTuru.Tam),
         };
-        // The log is placed under the target folder, so it is attached only after the folder is
-        // decided.
-        gunluk.DosyayaBagla(Path.Combine(s.Klasor, "Kurulum", "Gunluk", $"Kurulum_{DateTime.Now:yyyyMMdd_HHmmss}.log"));
         try
         {
-            // Any running program in the target folder stops the install with exit code 4 after
-            // logging the first one.
+            // The log is placed under the target folder, so it is attached only after the folder
+            // is decided; a folder that cannot be made ends with exit code 1 like any other error.
+            gunluk.DosyayaBagla(Path.Combine(s.Klasor, "Kurulum", "Gunluk", $"Kurulum_{DateTime.Now:yyyyMMdd_HHmmss}.log"));
+            // Any running program of the package or of the close list stops the install with exit
+            // code 4 after logging the first one.
             foreach (var p in motor.AcikProgramlar(s.Klasor))
             {
                 gunluk.Yaz("Açık program: " + p.ProcessName);

@@ -283,8 +283,8 @@ namespace BravoTec
                         // through writing is still rolled back.
                         yapilan.Add(islem);
                         DosyaYaz(d, hedef);
-                        // Counted before DosyaYaz, so a file whose replacement is deferred to the
-                        // next restart is still counted as copied.
+                        // Counted after DosyaYaz returns, so a file whose replacement is deferred to
+                        // the next restart is still counted as copied.
                         KopyalananSayisi++;
                         Satir?.Invoke($"{d.HedefDosyaAdi}  kopyalandı");
                         Log.Yaz($@"Kopyalandı {hedef}");
